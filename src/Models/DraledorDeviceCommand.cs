@@ -1,0 +1,5 @@
+namespace TorbeBex;
+
+public record DraledorDeviceCommand(
+    string MacAddress,
+    DeviceCommandType Command);

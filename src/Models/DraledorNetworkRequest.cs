@@ -1,0 +1,4 @@
+namespace TorbeBex;
+
+public record DraledorNetworkRequest(
+    NetworkRequestType Request);

@@ -1,0 +1,7 @@
+namespace TorbeBex;
+
+public record NetworkInterfaceMetaData(
+    string DeviceName,
+    string MacAddress,
+    string IpAddress,
+    string SubnetMask);
