@@ -15,8 +15,13 @@ internal class Program
         }
         else
         {
-            new TrayApp().Run();
+            RunTrayApp();
         }
+    }
+
+    private static void RunTrayApp()
+    {
+        new TrayApp().Run();
     }
 
     private static void RunAsService(string[] args)

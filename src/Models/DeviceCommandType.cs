@@ -1,0 +1,7 @@
+namespace TorbeBex;
+
+public enum DeviceCommandType
+{
+    Shutdown,
+    Sleep
+}

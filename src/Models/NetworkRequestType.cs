@@ -1,0 +1,6 @@
+namespace TorbeBex;
+
+public enum NetworkRequestType
+{
+    NetworkInterfaces
+}
