@@ -15,6 +15,7 @@ namespace TorbeBex;
 public sealed class Worker(ILogger<Worker> logger) : BackgroundService
 {
     public const int Port = 47631;
+    private const int SioUdpConnReset = unchecked((int)0x9800000C);
 
     private static readonly JsonSerializerOptions JsonOptions = new()
     {
@@ -29,6 +30,11 @@ public sealed class Worker(ILogger<Worker> logger) : BackgroundService
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         using var udp = new UdpClient(new IPEndPoint(IPAddress.Any, Port));
+        if (OperatingSystem.IsWindows())
+        {
+            // A reply to a controller port that has closed must not end the next receive with a connection reset.
+            udp.Client.IOControl(SioUdpConnReset, [0, 0, 0, 0], null);
+        }
         logger.LogInformation("Listening for Draledor on UDP port {Port}", Port);
         while (!stoppingToken.IsCancellationRequested)
         {
