@@ -12,7 +12,7 @@ public sealed class TrayApp : Application
 {
     private const string ServiceName = "TorbeBex";
     private const string RegistryKey = @"SOFTWARE\TorbeBex";
-    private const string SetupDoneValue = "WolSetupPromptShown";
+    private const string SetupPromptShownValue = "WolSetupPromptShown";
 
     private const int WM_TRAYICON = 0x8001;
     private const int WM_RBUTTONUP = 0x0205;
@@ -216,7 +216,7 @@ public sealed class TrayApp : Application
         try
         {
             using var key = Registry.CurrentUser.OpenSubKey(RegistryKey);
-            return key?.GetValue(SetupDoneValue) is int v && v == 1;
+            return key?.GetValue(SetupPromptShownValue) is int v && v == 1;
         }
         catch { return false; }
     }
@@ -226,7 +226,7 @@ public sealed class TrayApp : Application
         try
         {
             using var key = Registry.CurrentUser.CreateSubKey(RegistryKey);
-            key.SetValue(SetupDoneValue, 1, RegistryValueKind.DWord);
+            key.SetValue(SetupPromptShownValue, 1, RegistryValueKind.DWord);
         }
         catch { }
     }
